@@ -83,6 +83,7 @@ namespace PanelDeviceConnection
         public void DiconnectPanel()
         {
             this._isTryingConnect = false;
+            this._connected = false;
             this._tcpClient.Disconnect();
             this._tcpClient.OnDataReceivedByte -= _tcpClient_OnDataReceivedByte;
             this._tcpClient.OnDisconnect -= _tcpClient_OnDisconnect;
