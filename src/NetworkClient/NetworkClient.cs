@@ -111,7 +111,10 @@ namespace NetworkClient
             this._socket = null;
 
             if (socket != null)
+            {
+                socket.Shutdown(SocketShutdown.Both);
                 socket.Close();
+            }
         }
 
         public void Send(byte[] data)
