@@ -119,10 +119,12 @@ namespace NetworkClient
 
         public void Send(byte[] data)
         {
-            if (this._socket == null)
+            Socket socket = this._socket;
+
+            if (socket == null)
                 throw new InvalidOperationException("Not connected to " + this._ip + ":" + this._port);
 
-            this._socket.Send(data);
+            socket.Send(data);
         }
     }
 }
