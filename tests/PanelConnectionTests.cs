@@ -3,13 +3,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using PanelDeviceConnection;
 using Xunit;
 
 namespace PanelDeviceConnection.Tests
 {
     /// <summary>
-    /// Each job of PanelConnection, with a TcpListener on 127.0.0.1 playing the panel
+    /// PanelConnection against a TcpListener on 127.0.0.1 playing the panel
     /// </summary>
     public class PanelConnectionTests : IDisposable
     {
